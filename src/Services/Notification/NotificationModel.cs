@@ -1,0 +1,5 @@
+namespace Esigner.Services.Notification;
+public class NotificationModel
+    {
+    public NotificationModel() { }
+    }

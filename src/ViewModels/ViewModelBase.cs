@@ -1,0 +1,9 @@
+using ReactiveUI;
+
+namespace Esigner.ViewModels
+{
+    public class ViewModelBase:ReactiveObject
+    {
+        public ViewModelBase() { }
+    }
+}

@@ -5,6 +5,7 @@ using Esigner.Services.Notification;
 using Esigner.Library;
 using System;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Avalonia.Threading;
 
 namespace Esigner.Services;

@@ -28,6 +28,10 @@ namespace Esigner.Views
         public bool? Result { get; private set; }
         private readonly WindowHelper _windowHelper;
 
+        public MainWindow() : this(0, "", 0)
+        {
+        }
+
         /// <summary>
         /// requestType picks the action: 1 shows Register, any other value shows Sign, and 2
         /// relabels Sign as "Login". status 0 hides the window once it has loaded.

@@ -119,7 +119,7 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
                                         // size of 0 make the signature carry only the certificate
                                         // chain, and iTextSharp picks the reserved size.
                                         MakeSignature.SignDetached(sappearance, pks, certChain, null, null, null, 0,
-                                            CryptoStandard.CMS);
+                                            CryptoStandard.Cms);
                                     }
 
                                     pdfbyt = sstream.ToArray();
@@ -153,7 +153,7 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
                             IExternalSignature pks =
                               new PDFeSIGNER(certificate,"SHA-256");
                                 MakeSignature.SignDetached(signatureAppearance, pks, certChain, null, null, null, 0,
-                                  CryptoStandard.CMS);
+                                  CryptoStandard.Cms);
                               // Closing the stamper flushes the signed document into outputStream
                               // before it is read below.
                               stamper.Close();

@@ -1,0 +1,6 @@
+namespace Esigner.Decorator
+{
+    public class WindowHelper
+    {
+    }
+}

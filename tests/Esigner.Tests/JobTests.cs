@@ -130,6 +130,17 @@ namespace Esigner.Tests
         }
 
         [AvaloniaFact]
+        public async Task SignPdf_WithPageZero_SignsEveryPageValidly()
+        {
+            var pdf = Convert.ToBase64String(Pdf(2));
+
+            var result = await Agent.Send($"{{\"startX\":100,\"startY\":100,\"endX\":300,\"endY\":200,\"pageNumber\":0}}/{pdf}~5", certificates.Signer, "Sign");
+
+            Assert.Equal("Success", result!.Message);
+            Assert.Equal(new[] { 1, 2 }, SignedPages(Convert.FromBase64String(result.Data)));
+        }
+
+        [AvaloniaFact]
         public async Task Cancel_AnswersCancelled()
         {
             var result = await Agent.Send("anything~3", null, "Cancel");

@@ -85,15 +85,15 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
                                 using (PdfReader nReader = new PdfReader(nsstream))
                                 using (MemoryStream sstream = new MemoryStream())
                                 {
-                                    using (PdfStamper sstamper = PdfStamper.CreateSignature(nReader, sstream, '\0'))
+                                    using (PdfStamper sstamper = PdfStamper.CreateSignature(nReader, sstream, '\0', null, true))
                                     {
                                         PdfSignatureAppearance sappearance = sstamper.SignatureAppearance;
                                         sappearance.Acro6Layers = false;
                                         sappearance.Layer4Text = "";
                                         sappearance.Reason = "Document signed electronically";
 
-                                        // Every pass uses the field name "Signature";
-                                        // ApplySignatureToPage always passes that same name.
+                                        // Each pass appends to the previous output, so earlier
+                                        // signatures stay valid, and gets a fresh field name.
                                         ApplySignatureToPage(nReader, sappearance, codinate);
 
                                         // Establish the certificate chain
@@ -228,7 +228,7 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
             // corner.
             signatureAppearance.SetVisibleSignature(
                 new Rectangle(startXInches, invertedStartYInches, endXInches + 20, invertedEndYInches + 20),
-                coordinate.pageNumber, "Signature");
+                coordinate.pageNumber, null);
         }
     }
 }

@@ -36,7 +36,11 @@ namespace Esigner.Tests
         public async Task Start_HidesTheWindowAndAnswersGetAndPost()
         {
             Agent.Start();
-            Assert.False(App.MainWindow!.IsVisible);
+            var window = new Views.MainWindow();
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(window.IsVisible);
+            window.Close();
             using var client = new HttpClient();
             Assert.Contains("Hello, Server is running!", await client.GetStringAsync("http://localhost:5050/"));
 
@@ -57,7 +61,7 @@ namespace Esigner.Tests
             await socket.SendAsync(Encoding.UTF8.GetBytes("anything~1"), WebSocketMessageType.Text, true, CancellationToken.None);
             Agent.Press(await Agent.Dialog(), certificates.Signer2, "Register");
             var buffer = new byte[8192];
-            var received = await socket.ReceiveAsync(buffer, CancellationToken.None);
+            var received = await socket.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token);
             var reply = JsonSerializer.Deserialize<ExecutionResult>(Encoding.UTF8.GetString(buffer, 0, received.Count))!;
 
             await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
@@ -70,17 +74,19 @@ namespace Esigner.Tests
         public async Task Register_ReturnsTheCertificateLogsAndCompletesTheProgress()
         {
             Agent.Start();
+            var log = Path.Combine(LogService.logFolderPath, $"Log_{DateTime.Now:yyyy-MM-dd}.txt");
+            var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             var answer = DataReceiverHelper.ShowMainWindowAndHandleDialog("anything", 1);
             var dialog = await Agent.Dialog();
             Agent.Press(dialog, certificates.Signer, "Register");
-            var result = await answer;
+            var result = await answer.WaitAsync(TimeSpan.FromSeconds(60));
             Dispatcher.UIThread.RunJobs();
 
             Assert.Equal("Success", result!.Message);
             Assert.Equal(certificates.Signer.RawData, Convert.FromBase64String(result.Data));
             Assert.Equal(100, dialog.FindControl<ProgressBar>("TaskProgressBar")!.Value);
             Assert.Equal("100%", dialog.FindControl<TextBlock>("PercentageTextBlock")!.Text);
-            Assert.Contains("Registered Successfully.", File.ReadAllText(Path.Combine(LogService.logFolderPath, $"Log_{DateTime.Now:yyyy-MM-dd}.txt")));
+            Assert.Contains("Registered Successfully.", File.ReadAllText(log)[logged..]);
         }
 
         [AvaloniaFact]
@@ -171,7 +177,7 @@ namespace Esigner.Tests
             model.RefreshCommand.Execute(null);
             Assert.Equal(serials, model.Certificates.Select(c => c.SerialNo));
             Agent.Press(dialog, null, "Cancel");
-            await result;
+            await result.WaitAsync(TimeSpan.FromSeconds(60));
         }
 
         public static SignedXml Signed(string base64Xml)

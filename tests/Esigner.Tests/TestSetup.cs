@@ -33,6 +33,7 @@ namespace Esigner.Tests
 
     /// <summary>
     /// A test CA in CurrentUser\Root and signer certificates in CurrentUser\My, removed again at the end.
+    /// The CA name is new each run, so that a CA left by a killed run does not take over the chain.
     /// </summary>
     public sealed class Certificates : IDisposable
     {
@@ -41,7 +42,7 @@ namespace Esigner.Tests
         public Certificates()
         {
             using var caKey = RSA.Create(2048);
-            var request = new CertificateRequest("CN=Esigner Tests CA", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var request = new CertificateRequest($"CN=Esigner Tests CA {Guid.NewGuid()}", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
             request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign | X509KeyUsageFlags.CrlSign, true));
             Ca = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
@@ -82,11 +83,16 @@ namespace Esigner.Tests
     /// </summary>
     public static class Agent
     {
-        /// <summary>Starts once as App does: the main window shown, then hidden by its Loaded, and the server.</summary>
+        /// <summary>
+        /// Starts once as App does: the main window shown, then hidden by its Loaded, and the server.
+        /// A dialog that a failed test left open is closed.
+        /// </summary>
         public static void Start()
         {
             if (App.MainWindow != null)
             {
+                App.MainWindow.OwnedWindows.ToList().ForEach(dialog => dialog.Close());
+                Dispatcher.UIThread.RunJobs();
                 return;
             }
             App.MainWindow = new MainWindow();
@@ -102,7 +108,7 @@ namespace Esigner.Tests
             var (payload, requestType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(request);
             var result = DataReceiverHelper.ShowMainWindowAndHandleDialog(payload, Convert.ToInt32(requestType));
             Press(await Dialog(), certificate, button);
-            return await result;
+            return await result.WaitAsync(TimeSpan.FromSeconds(60));
         }
 
         public static async Task<MainWindow> Dialog()

@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using Esigner.Library;
 using Esigner.Server;
 using Esigner.Views;
 
@@ -13,6 +15,15 @@ namespace Esigner
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);
+            // An action that throws leaves its async click handler; the error is logged and the
+            // agent keeps running, with the dialog left open for Cancel.
+            Dispatcher.UIThread.UnhandledException += OnUnhandledException;
+        }
+
+        private static void OnUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        {
+            LogService.LogException(e.Exception, "App.axaml.cs");
+            e.Handled = true;
         }
 
         public override void OnFrameworkInitializationCompleted()

@@ -4,6 +4,7 @@ using System.Security.Cryptography.Xml;
 using System.Text;
 using Avalonia.Headless.XUnit;
 using Esigner.Services.Library;
+using Esigner.ViewModels;
 using Xunit;
 
 namespace Esigner.Tests
@@ -35,6 +36,26 @@ namespace Esigner.Tests
 
             var signature = result!.Data.Split(',').Select(byte.Parse).ToArray();
             Assert.True(certificates.Signer.GetRSAPublicKey()!.VerifyData("%PDF"u8.ToArray(), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        [AvaloniaFact]
+        public async Task SignData_OfNeitherForm_LeavesCancelAndTheAgentAnswersLater()
+        {
+            Agent.Start();
+            var answer = DataReceiverHelper.ShowMainWindowAndHandleDialog("not a byte string", 3);
+            var dialog = await Agent.Dialog();
+            var model = (MainWindowViewModel)dialog.DataContext!;
+            Agent.Press(dialog, certificates.Signer, "Sign");
+            for (var wait = 0; model.IsloaderVisible; wait++)
+            {
+                Assert.True(wait < 600, "the action did not end");
+                await Task.Delay(25);
+            }
+            Assert.False(model.IsButtonEnabled);
+            Agent.Press(dialog, null, "Cancel");
+
+            Assert.Equal("Cancelled", (await answer.WaitAsync(TimeSpan.FromSeconds(60)))!.Message);
+            Assert.Equal("Success", (await Agent.Send("anything~1", certificates.Signer, "Register"))!.Message);
         }
 
         [AvaloniaFact]

@@ -127,6 +127,10 @@ namespace Esigner.Tests
             row.SelectCommand.Execute(row);
         }
 
+        /// <summary>
+        /// The click runs as a dispatcher job, as the platform's input does, so that an exception
+        /// the click handler throws reaches the dispatcher and not the test's own context.
+        /// </summary>
         public static void Press(MainWindow dialog, X509Certificate2? certificate, string button)
         {
             if (certificate != null)
@@ -135,7 +139,8 @@ namespace Esigner.Tests
             }
             var pressed = dialog.GetLogicalDescendants().OfType<Button>().Single(b => b.Content as string == button);
             Assert.True(pressed.IsEnabled && pressed.IsVisible, $"{button} can't be pressed");
-            pressed.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.Post(() => pressed.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+            Dispatcher.UIThread.RunJobs();
         }
     }
 }

@@ -11,7 +11,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Esigner.Library;
 using Esigner.Model;
-using Esigner.Services.Library;
 using Esigner.ViewModels;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -73,11 +72,9 @@ namespace Esigner.Tests
         [AvaloniaFact]
         public async Task Register_ReturnsTheCertificateLogsAndCompletesTheProgress()
         {
-            Agent.Start();
             var log = Path.Combine(LogService.logFolderPath, $"Log_{DateTime.Now:yyyy-MM-dd}.txt");
             var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
-            var answer = DataReceiverHelper.ShowMainWindowAndHandleDialog("anything", 1);
-            var dialog = await Agent.Dialog();
+            var (answer, dialog) = await Agent.Open("anything", 1);
             Agent.Press(dialog, certificates.Signer, "Register");
             var result = await answer.WaitAsync(TimeSpan.FromSeconds(60));
             Dispatcher.UIThread.RunJobs();
@@ -157,9 +154,7 @@ namespace Esigner.Tests
         [AvaloniaFact]
         public async Task CertificateList_ShowsSigningCertificatesAndSelectFillsTheDetails()
         {
-            Agent.Start();
-            var result = DataReceiverHelper.ShowMainWindowAndHandleDialog("anything", 1);
-            var dialog = await Agent.Dialog();
+            var (result, dialog) = await Agent.Open("anything", 1);
             var model = (MainWindowViewModel)dialog.DataContext!;
             var serials = model.Certificates.Select(c => c.SerialNo).ToList();
 

@@ -41,16 +41,10 @@ namespace Esigner.Tests
         [AvaloniaFact]
         public async Task SignData_OfNeitherForm_LeavesCancelAndTheAgentAnswersLater()
         {
-            Agent.Start();
-            var answer = DataReceiverHelper.ShowMainWindowAndHandleDialog("not a byte string", 3);
-            var dialog = await Agent.Dialog();
+            var (answer, dialog) = await Agent.Open("not a byte string", 3);
             var model = (MainWindowViewModel)dialog.DataContext!;
             Agent.Press(dialog, certificates.Signer, "Sign");
-            for (var wait = 0; model.IsloaderVisible; wait++)
-            {
-                Assert.True(wait < 600, "the action did not end");
-                await Task.Delay(25);
-            }
+            await Agent.Until(() => !model.IsloaderVisible, "the action did not end");
             Assert.False(model.IsButtonEnabled);
             Agent.Press(dialog, null, "Cancel");
 

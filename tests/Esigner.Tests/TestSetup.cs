@@ -104,21 +104,34 @@ namespace Esigner.Tests
         /// <summary>Sends a request as the HTTP and WebSocket receivers hand it on, then presses Select and the button.</summary>
         public static async Task<ExecutionResult?> Send(string request, X509Certificate2? certificate, string button)
         {
-            Start();
             var (payload, requestType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(request);
-            var result = DataReceiverHelper.ShowMainWindowAndHandleDialog(payload, Convert.ToInt32(requestType));
-            Press(await Dialog(), certificate, button);
-            return await result.WaitAsync(TimeSpan.FromSeconds(60));
+            var (answer, dialog) = await Open(payload, Convert.ToInt32(requestType));
+            Press(dialog, certificate, button);
+            return await answer.WaitAsync(TimeSpan.FromSeconds(60));
+        }
+
+        /// <summary>Opens a request's dialog as the receivers do; the answer comes when it closes.</summary>
+        public static async Task<(Task<ExecutionResult?> Answer, MainWindow Dialog)> Open(string payload, int requestType)
+        {
+            Start();
+            var answer = DataReceiverHelper.ShowMainWindowAndHandleDialog(payload, requestType);
+            return (answer, await Dialog());
         }
 
         public static async Task<MainWindow> Dialog()
         {
-            for (var wait = 0; App.MainWindow!.OwnedWindows.Count == 0; wait++)
+            await Until(() => App.MainWindow!.OwnedWindows.Count > 0, "no dialog opened");
+            return (MainWindow)App.MainWindow!.OwnedWindows[0];
+        }
+
+        /// <summary>Lets the dispatcher run until the condition holds, for at most 15 seconds.</summary>
+        public static async Task Until(Func<bool> condition, string failure)
+        {
+            for (var wait = 0; !condition(); wait++)
             {
-                Assert.True(wait < 600, "no dialog opened");
+                Assert.True(wait < 600, failure);
                 await Task.Delay(25);
             }
-            return (MainWindow)App.MainWindow.OwnedWindows[0];
         }
 
         public static void Select(MainWindow dialog, X509Certificate2 certificate)

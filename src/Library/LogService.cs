@@ -14,7 +14,6 @@ namespace Esigner.Library
         private static readonly string parentFolder = "EsignLog";
         public static readonly string logFolderPath = Path.Combine(tempPath, parentFolder);
         private static readonly string _logFilePath = System.IO.Path.Combine(logFolderPath, $"Log_{DateTime.Now:yyyy-MM-dd}.txt");
-        private static string logMessage = "";
 
         public static void LogException(Exception ex, string pageName)
         {
@@ -46,7 +45,7 @@ namespace Esigner.Library
                     }
                 }
 
-                 logMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Page: {pageName}, Line: {lineNumber}, Error: {ex.Message}\n";
+                var logMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Page: {pageName}, Line: {lineNumber}, Error: {ex.Message}\n";
                 File.AppendAllText(_logFilePath, logMessage);
             }
             catch
@@ -68,7 +67,7 @@ namespace Esigner.Library
                     File.Create(_logFilePath).Dispose();
                 }
 
-                logMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Page: {pageName}, Message: {msg}\n";
+                var logMessage = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Page: {pageName}, Message: {msg}\n";
                 File.AppendAllText(_logFilePath, logMessage);
             }
             catch

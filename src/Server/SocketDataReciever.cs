@@ -43,14 +43,24 @@ namespace Esigner.Server
                     cryptoValue = crypto;
                     requestType = reqType;
 
-                    await Dispatcher.UIThread.InvokeAsync(async () =>
+                    try
                     {
-                        processedData = await DataReceiverHelper.ShowMainWindowAndHandleDialog(cryptoValue,Convert.ToInt32(requestType));
+                        await Dispatcher.UIThread.InvokeAsync(async () =>
+                        {
+                            processedData = await DataReceiverHelper.ShowMainWindowAndHandleDialog(cryptoValue,Convert.ToInt32(requestType));
 
-                        var jsonString = JsonSerializer.Serialize(processedData);
-                        var jsonBytes = Encoding.UTF8.GetBytes(jsonString);
-                        await webSocket.SendAsync(new ArraySegment<byte>(jsonBytes), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
-                    });
+                            var jsonString = JsonSerializer.Serialize(processedData);
+                            var jsonBytes = Encoding.UTF8.GetBytes(jsonString);
+                            await webSocket.SendAsync(new ArraySegment<byte>(jsonBytes), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        // A request that fails, such as one with no request type, closes the socket
+                        // with an error status; the close below then completes.
+                        LogService.LogException(ex, "Server/SocketDataReciever.cs");
+                        await webSocket.CloseOutputAsync(WebSocketCloseStatus.InternalServerError, "Request failed", System.Threading.CancellationToken.None);
+                    }
                 }
                 else if (result.MessageType == WebSocketMessageType.Binary)
                 {
@@ -66,6 +76,7 @@ namespace Esigner.Server
             LogService.LogData("Client disconnected successfully.", "Server/SocketDataReciever.cs");
 
             await webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", System.Threading.CancellationToken.None);
+            webSocket.Dispose();
         }
 
         private static async Task ProcessBinaryData(byte[] buffer, int count)

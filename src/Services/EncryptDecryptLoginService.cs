@@ -13,8 +13,9 @@ namespace Esigner.Services
         public static X509Certificate2 GetPublicKey()
         {
 
+            // The certificate file is a setting; without it, the path of the first setup.
             return new X509Certificate2(
-                "D:\\FRAMEWORK PROJECT DEV\\E_SIGN PROJ DEMO CONTENTS\\epass.cer",
+                Environment.GetEnvironmentVariable("ESIGNER_PUBLIC_KEY_CERT") ?? "D:\\FRAMEWORK PROJECT DEV\\E_SIGN PROJ DEMO CONTENTS\\epass.cer",
                 "",
                 X509KeyStorageFlags.Exportable);
 

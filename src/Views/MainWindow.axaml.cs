@@ -65,9 +65,10 @@ namespace Esigner.Views
             _encryptedDataBase64 = encryptedDataBase64;
             DataContext = _mainWindowViewModel;
             // These are static events, so progress raised by LoaderService drives this window's
-            // bar and percentage text.
+            // bar and percentage text until the window closes.
             LoaderService.ProgressUpdated += OnProgressUpdated;
             LoaderService.Completed += OnTaskCompleted;
+            Closed += (sender, e) => { LoaderService.ProgressUpdated -= OnProgressUpdated; LoaderService.Completed -= OnTaskCompleted; };
 
             Loaded += MainWindow_Loaded;
 

@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -11,6 +13,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Esigner.Library;
 using Esigner.Model;
+using Esigner.Services;
 using Esigner.ViewModels;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -40,15 +43,18 @@ namespace Esigner.Tests
             Dispatcher.UIThread.RunJobs();
             Assert.False(window.IsVisible);
             window.Close();
-            using var client = new HttpClient();
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
             Assert.Contains("Hello, Server is running!", await client.GetStringAsync("http://localhost:5050/"));
 
-            var post = client.PostAsync("http://localhost:5050/", new StringContent("anything~1"));
+            var post = client.SendAsync(Post("anything~1", Agent.PageOrigin));
             Agent.Press(await Agent.Dialog(), certificates.Signer, "Register");
             var reply = JsonSerializer.Deserialize<ExecutionResult>(await (await post).Content.ReadAsStringAsync())!;
 
             Assert.Equal("Success", reply.Message);
             Assert.Equal(certificates.Signer.RawData, Convert.FromBase64String(reply.Data));
+            Assert.Equal(Agent.PageOrigin, (await post).Headers.GetValues("Access-Control-Allow-Origin").Single());
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.SendAsync(Post("anything~1", "https://elsewhere.example"))).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await client.SendAsync(Post("no request type", Agent.PageOrigin))).StatusCode);
         }
 
         [AvaloniaFact]
@@ -67,6 +73,20 @@ namespace Esigner.Tests
 
             Assert.Equal(certificates.Signer2.RawData, Convert.FromBase64String(reply.Data));
             Assert.Equal(WebSocketCloseStatus.NormalClosure, socket.CloseStatus);
+
+            // An upgrade of another WebSocket version is answered 400, and the server listens on.
+            using (var tcp = new TcpClient("localhost", 5050))
+            {
+                await tcp.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\nConnection: Upgrade\r\nUpgrade: websocket\r\nSec-WebSocket-Version: 8\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n"));
+                var status = await new StreamReader(tcp.GetStream()).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.StartsWith("HTTP/1.1 400", status);
+            }
+            using var failing = new ClientWebSocket();
+            await failing.ConnectAsync(new Uri("ws://localhost:5050/"), CancellationToken.None);
+            await failing.SendAsync(Encoding.UTF8.GetBytes("no request type"), WebSocketMessageType.Text, true, CancellationToken.None);
+            var closed = await failing.ReceiveAsync(buffer, new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+            Assert.Equal(WebSocketMessageType.Close, closed.MessageType);
+            Assert.Equal(WebSocketCloseStatus.InternalServerError, failing.CloseStatus);
         }
 
         [AvaloniaFact]
@@ -95,6 +115,11 @@ namespace Esigner.Tests
 
             Assert.Equal("Success", result!.Message);
             Assert.Equal("challenge 42", result.Data);
+            var publicKey = Path.GetTempFileName();
+            File.WriteAllBytes(publicKey, certificates.Signer.Export(X509ContentType.Cert));
+            Environment.SetEnvironmentVariable("ESIGNER_PUBLIC_KEY_CERT", publicKey);
+            Assert.Equal("challenge 42", EncryptDecryptLoginService.Decrypt(EncryptDecryptLoginService.Encrypt("challenge 42"), certificates.Signer).Data);
+            File.Delete(publicKey);
         }
 
         [AvaloniaFact]
@@ -175,10 +200,17 @@ namespace Esigner.Tests
             await result.WaitAsync(TimeSpan.FromSeconds(60));
         }
 
+        private static HttpRequestMessage Post(string request, string origin)
+        {
+            var message = new HttpRequestMessage(HttpMethod.Post, "http://localhost:5050/") { Content = new StringContent(request) };
+            message.Headers.Add("Origin", origin);
+            return message;
+        }
+
         public static SignedXml Signed(string base64Xml)
         {
             var document = new XmlDocument { PreserveWhitespace = true };
-            document.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(base64Xml)));
+            document.Load(new MemoryStream(Convert.FromBase64String(base64Xml)));
             var signedXml = new SignedXml(document);
             signedXml.LoadXml((XmlElement)document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]!);
             return signedXml;

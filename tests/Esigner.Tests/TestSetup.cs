@@ -83,6 +83,9 @@ namespace Esigner.Tests
     /// </summary>
     public static class Agent
     {
+        /// <summary>The origin of the web page that the agent's setting allows.</summary>
+        public const string PageOrigin = "https://portal.example";
+
         /// <summary>
         /// Starts once as App does: the main window shown, then hidden by its Loaded, and the server.
         /// A dialog that a failed test left open is closed.
@@ -98,6 +101,7 @@ namespace Esigner.Tests
             App.MainWindow = new MainWindow();
             App.MainWindow.Show();
             Dispatcher.UIThread.RunJobs();
+            Environment.SetEnvironmentVariable("ESIGNER_ALLOWED_ORIGINS", PageOrigin);
             HttpConfiguration.InitiateServer();
         }
 

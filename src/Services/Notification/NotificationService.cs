@@ -153,11 +153,11 @@ namespace Esigner.Services.Notification
                     Content = notificationBorder
                 };
 
-                closeButton.Click += (sender, e) => notificationWindow.Hide();
+                closeButton.Click += (sender, e) => notificationWindow.Close();
 
                 if (!ExitOnOk)
                 {
-                    okButton.Click += (sender, e) => { notificationWindow.Hide();  };
+                    okButton.Click += (sender, e) => { notificationWindow.Close();  };
                 }
                 else
                 {
@@ -187,9 +187,9 @@ namespace Esigner.Services.Notification
 
                 // Show the notification
                 notificationWindow.Show();
-                // Automatically hide after `Duration`
+                // Automatically close after `Duration`
                 Task.Delay(Duration).ContinueWith(_
-                    => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => notificationWindow.Hide())
+                    => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => notificationWindow.Close())
                 );
 
             }

@@ -73,11 +73,18 @@ namespace Esigner.Services.Server
                           
                             });
                         }
+                        else
+                        {
+                            httpListenerContext.Response.StatusCode = 400;
+                            httpListenerContext.Response.Close();
+                        }
                     }
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
                         LogService.LogException(ex, "Server/HttpDataReceiver.cs");
+                        httpListenerContext.Response.StatusCode = 500;
+                        httpListenerContext.Response.Close();
                     }
                 }
                 else

@@ -168,14 +168,13 @@ namespace Esigner.Services.EncryptDecrypt.XMLSign
         }
         public static string ConvertXmlDocumentToBase64(XmlDocument xmldoc)
         {
-            using (StringWriter sw = new StringWriter())
+            using (MemoryStream ms = new MemoryStream())
             {
-                using (XmlWriter writer = XmlWriter.Create(sw))
+                using (XmlWriter writer = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
                 {
                     xmldoc.WriteTo(writer);
                     writer.Flush();
-                    string base64String = sw.GetStringBuilder().ToString();
-                    return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(base64String));
+                    return Convert.ToBase64String(ms.ToArray());
                 }
             }
 

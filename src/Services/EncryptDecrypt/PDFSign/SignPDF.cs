@@ -69,10 +69,10 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
                         // pass signs the output of the previous pass.
                         if (codinate.pageNumber == 0)
                         {
-                            // pdfbyt starts as the original bytes and is replaced by the newly
-                            // signed bytes after every page, so the last pass holds all the
+                            // currentPdfBytes starts as the original bytes and is replaced by the
+                            // newly signed bytes after every page, so the last pass holds all the
                             // signatures.
-                            var pdfbyt = pdfBytes;
+                            var currentPdfBytes = pdfBytes;
                             for (int i = 1; i <= reader.NumberOfPages; i++)
                             {
                                 // The shared coordinate model is changed in place; after the loop
@@ -81,20 +81,20 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
                                 // A fresh reader and stamper are needed per page, because a
                                 // stamper created for signing is closed by SignDetached and cannot
                                 // take a second signature.
-                                using (MemoryStream nsstream = new MemoryStream(pdfbyt))
-                                using (PdfReader nReader = new PdfReader(nsstream))
-                                using (MemoryStream sstream = new MemoryStream())
+                                using (MemoryStream pageInputStream = new MemoryStream(currentPdfBytes))
+                                using (PdfReader pageReader = new PdfReader(pageInputStream))
+                                using (MemoryStream pageOutputStream = new MemoryStream())
                                 {
-                                    using (PdfStamper sstamper = PdfStamper.CreateSignature(nReader, sstream, '\0', null, true))
+                                    using (PdfStamper pageStamper = PdfStamper.CreateSignature(pageReader, pageOutputStream, '\0', null, true))
                                     {
-                                        PdfSignatureAppearance sappearance = sstamper.SignatureAppearance;
-                                        sappearance.Acro6Layers = false;
-                                        sappearance.Layer4Text = "";
-                                        sappearance.Reason = "Document signed electronically";
+                                        PdfSignatureAppearance pageAppearance = pageStamper.SignatureAppearance;
+                                        pageAppearance.Acro6Layers = false;
+                                        pageAppearance.Layer4Text = "";
+                                        pageAppearance.Reason = "Document signed electronically";
 
                                         // Each pass appends to the previous output, so earlier
                                         // signatures stay valid, and gets a fresh field name.
-                                        ApplySignatureToPage(nReader, sappearance, codinate);
+                                        ApplySignatureToPage(pageReader, pageAppearance, codinate);
 
                                         // Establish the certificate chain
                                         Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificate);
@@ -118,17 +118,17 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
                                         // Null CRL, OCSP and timestamp clients and an estimated
                                         // size of 0 make the signature carry only the certificate
                                         // chain, and iTextSharp picks the reserved size.
-                                        MakeSignature.SignDetached(sappearance, pks, certChain, null, null, null, 0,
+                                        MakeSignature.SignDetached(pageAppearance, pks, certChain, null, null, null, 0,
                                             CryptoStandard.Cms);
                                     }
 
-                                    pdfbyt = sstream.ToArray();
+                                    currentPdfBytes = pageOutputStream.ToArray();
                                 }
                             }
                             // The outer stamper is never closed on this path, so outputStream
                             // holds only the bytes from the final per-page pass.
-                            outputStream.Write(pdfbyt, 0,
-                                pdfbyt.Length);
+                            outputStream.Write(currentPdfBytes, 0,
+                                currentPdfBytes.Length);
                         }
                         else
                         {
@@ -209,25 +209,25 @@ namespace Esigner.Services.EncryptDecrypt.PDFSign
         {
             // Screen pixels are scaled by 72/140 into PDF points; for example, pixel 280 becomes
             // 144 points.
-            float ptu = 72f; // Points per inch in iTextSharp
+            float pointsPerInch = 72f; // Points per inch in iTextSharp
             int dpi = 140; // Your coordinate system's DPI
                            // Convert from pixels to points
-            float conversionFactor = ptu / dpi;
+            float conversionFactor = pointsPerInch / dpi;
             // A null coordinate becomes 0 through Convert.ToInt32.
-            float startXInches = Convert.ToInt32(coordinate.startX) * conversionFactor;
-            float startYInches = Convert.ToInt32(coordinate.startY) * conversionFactor;
-            float endXInches = Convert.ToInt32(coordinate.endX) * conversionFactor;
-            float endYInches = Convert.ToInt32(coordinate.endY) * conversionFactor;
+            float startXPoints = Convert.ToInt32(coordinate.startX) * conversionFactor;
+            float startYPoints = Convert.ToInt32(coordinate.startY) * conversionFactor;
+            float endXPoints = Convert.ToInt32(coordinate.endX) * conversionFactor;
+            float endYPoints = Convert.ToInt32(coordinate.endY) * conversionFactor;
             // Directly invert the y-coordinates
             float pageHeight = pdfReader.GetPageSizeWithRotation(coordinate.pageNumber).Height;
-            float invertedStartYInches = pageHeight - endYInches;
-            float invertedEndYInches = pageHeight - startYInches;
+            float invertedStartYPoints = pageHeight - endYPoints;
+            float invertedEndYPoints = pageHeight - startYPoints;
 
 
             // The box is grown by 20 points to the right and upward beyond the converted end
             // corner.
             signatureAppearance.SetVisibleSignature(
-                new Rectangle(startXInches, invertedStartYInches, endXInches + 20, invertedEndYInches + 20),
+                new Rectangle(startXPoints, invertedStartYPoints, endXPoints + 20, invertedEndYPoints + 20),
                 coordinate.pageNumber, null);
         }
     }

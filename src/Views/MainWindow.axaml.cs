@@ -217,17 +217,17 @@ namespace Esigner.Views
                             else if (_requestType==4)
                             {
                                 LogService.LogData("Requesttype:" + _requestType.ToString(), "MainWindow.axaml.cs");
-                                string referenceUri = "";
-                                // The payload is "referenceUri|xml". Splitting at the first '|'
+                                string signType = "";
+                                // The payload is "signType|xml". Splitting at the first '|'
                                 // only keeps any later pipes inside the document. With no '|',
-                                // referenceUri stays empty and the whole string is signed.
+                                // signType stays empty and the whole string is signed.
                                 string[] parts = _encryptedDataBase64.Split('|', 2);
                                 if (parts.Length == 2)
                                 {
-                                    referenceUri = parts[0];  // Reference URI prefix
+                                    signType = parts[0];  // Signature algorithm prefix
                                     _encryptedDataBase64 = parts[1];
                                 }
-                                processedData = Esigner.Services.EncryptDecrypt.XMLSign.SignXML.GetSignedXMLDocument(_encryptedDataBase64, selectedCertificate, referenceUri,progress);
+                                processedData = Esigner.Services.EncryptDecrypt.XMLSign.SignXML.GetSignedXMLDocument(_encryptedDataBase64, selectedCertificate, signType,progress);
                             }
                             else if (_requestType == 5)
                             {

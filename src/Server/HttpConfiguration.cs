@@ -21,10 +21,10 @@ namespace Esigner.Server
 
             _server = new HttpServer(5050, "https://localhost.signer.example");
             _allowedOrigins = Environment.GetEnvironmentVariable("ESIGNER_ALLOWED_ORIGINS") ?? "*";
-            StartServerAsync();
+            StartServer();
         }
 
-        public static void StartServerAsync()
+        public static void StartServer()
         {
             _server._listener.Start();
 

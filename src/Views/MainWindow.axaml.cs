@@ -97,7 +97,7 @@ namespace Esigner.Views
 
         private async void OnCancelClick(object sender, RoutedEventArgs e)
         {
-            // When nothing has run yet, a fresh result is created so that ShowDialogAsync still
+            // When nothing has run yet, a fresh result is created so that GetResultAsync still
             // returns the "Cancelled" message.
             if (processedData == null)
             {
@@ -312,7 +312,7 @@ namespace Esigner.Views
         /// Nothing is shown here. The call returns the stored result, or an empty ExecutionResult
         /// if no task or cancel ran, and so never returns null.
         /// </summary>
-        public async Task<ExecutionResult> ShowDialogAsync(Window parentWindow)
+        public async Task<ExecutionResult> GetResultAsync(Window parentWindow)
         {
             return await System.Threading.Tasks.Task.FromResult(processedData ?? new ExecutionResult());  // Return result asynchronously
         }

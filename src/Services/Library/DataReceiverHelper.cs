@@ -101,7 +101,7 @@ namespace Esigner.Services.Library
                 };
 
                 await dialogWindow.ShowDialog(App.MainWindow);
-                var result = await dialogWindow.ShowDialogAsync(App.MainWindow);
+                var result = await dialogWindow.GetResultAsync(App.MainWindow);
                 App.MainWindow.Hide();
                 return result;
             }

@@ -98,7 +98,7 @@ namespace Esigner.Services.Notification
                 {
                     Text = Message,
                     FontSize = 13,
-                    FontWeight = global::Avalonia.Media.FontWeight.Bold,
+                    FontWeight = FontWeight.Bold,
                     Foreground = Brushes.White,
                     TextWrapping = TextWrapping.Wrap,
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -106,16 +106,16 @@ namespace Esigner.Services.Notification
                     TextAlignment = TextAlignment.Center,
                     Margin = new Thickness(0, 0, 0, 0)
                 };
-                var messagesimulateStackPanel = new StackPanel
+                var messageStackPanel = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                messagesimulateStackPanel.Children.Add(messageTextBlock);
-                Grid.SetRow(messagesimulateStackPanel, 1); // Row 1 for the message
-                Grid.SetColumnSpan(messagesimulateStackPanel, 2); // Spanning both columns
-                grid.Children.Add(messagesimulateStackPanel);
+                messageStackPanel.Children.Add(messageTextBlock);
+                Grid.SetRow(messageStackPanel, 1); // Row 1 for the message
+                Grid.SetColumnSpan(messageStackPanel, 2); // Spanning both columns
+                grid.Children.Add(messageStackPanel);
 
                 var okButton = new Button
                 {

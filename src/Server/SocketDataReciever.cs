@@ -39,9 +39,7 @@ namespace Esigner.Server
 
                 if (result.MessageType == WebSocketMessageType.Text)
                 {
-                    var (crypto, reqType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(Encoding.UTF8.GetString(messageBytes, 0, messageBytes.Length));
-                    cryptoValue = crypto;
-                    requestType = reqType;
+                    (cryptoValue, requestType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(Encoding.UTF8.GetString(messageBytes, 0, messageBytes.Length));
 
                     try
                     {

@@ -52,9 +52,7 @@ namespace Esigner.Services.Server
                             LogService.LogData("Start of data:", "Server/HttpDataReceiver.cs");
                             string s = reader.ReadToEnd();
                             LogService.LogData("data:" + s, "Server/HttpDataReceiver.cs");
-                            var (crypto, reqType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(s);
-                            cryptoValue = crypto;
-                            requestType = reqType;
+                            (cryptoValue, requestType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(s);
 
                             await Dispatcher.UIThread.InvokeAsync(async () =>
                             {

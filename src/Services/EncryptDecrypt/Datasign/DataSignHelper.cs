@@ -10,8 +10,7 @@ public static class DataSignHelper
     /// </summary>
     public static byte[] ConvertByteStringToByteArray(string byteString)
     {
-        byte[] byteArray = byteString.Split(',').Select(val => byte.Parse(val)).ToArray();
-        return byteArray;
+        return byteString.Split(',').Select(val => byte.Parse(val)).ToArray();
     }
     
     public static string ConvertByteArrayToByteString(byte[] byteArray)

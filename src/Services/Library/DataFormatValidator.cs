@@ -21,8 +21,8 @@ namespace Esigner.Services.Library
             if (string.IsNullOrWhiteSpace(input)) return false;
             try
             {
-                var chars = Encoding.UTF8.GetBytes(input);
-                return chars.Length > 0;
+                var bytes = Encoding.UTF8.GetBytes(input);
+                return bytes.Length > 0;
             }
             catch
             {

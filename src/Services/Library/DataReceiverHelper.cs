@@ -6,17 +6,17 @@ namespace Esigner.Services.Library
 {
     public static class DataReceiverHelper
     {
-        public static (string CryptoValue, string RequestType) ExtractCryptoValueAndRequestType(string jsonData)
+        public static (string CryptoValue, string RequestType) ExtractCryptoValueAndRequestType(string receivedData)
         {
             try
             {
                 // Find the index of the separator ("~")
-                var separatorIndex = jsonData.LastIndexOf('~');
+                var separatorIndex = receivedData.LastIndexOf('~');
                 LogService.LogData("SeparatorIndex:" + separatorIndex, "DataReceiverHelper.cs");
                 if (separatorIndex >= 0)
                 {
-                    var message = jsonData.Substring(0, separatorIndex);  // Everything before "~"
-                    var number = jsonData.Substring(separatorIndex + 1);  // Everything after "~"
+                    var message = receivedData.Substring(0, separatorIndex);  // Everything before "~"
+                    var number = receivedData.Substring(separatorIndex + 1);  // Everything after "~"
                     Console.WriteLine("Received message: " + message);
                     LogService.LogData("Received message and RequestType:" + $"{message},{number}", "DataReceiverHelper.cs");
                     return (message, number);
@@ -40,18 +40,18 @@ namespace Esigner.Services.Library
             try
             {
                 // Decode the byte array into a string using UTF-8
-                var jsonData = System.Text.Encoding.UTF8.GetString(byteData);
+                var receivedData = System.Text.Encoding.UTF8.GetString(byteData);
 
                 // Find the index of the separator ("~")
-                var separatorIndex = jsonData.LastIndexOf('~');
+                var separatorIndex = receivedData.LastIndexOf('~');
 
                 if (separatorIndex >= 0)
                 {
                     // Extract "CryptoValue" (part before "~") and convert to byte[]
-                    var cryptoValueString = jsonData.Substring(0, separatorIndex);
+                    var cryptoValueString = receivedData.Substring(0, separatorIndex);
 
                     // Extract "RequestType" (part after "~")
-                    var requestType = jsonData.Substring(separatorIndex + 1);
+                    var requestType = receivedData.Substring(separatorIndex + 1);
 
                     // Log the received message
                     Console.WriteLine("Received message: " + cryptoValueString);

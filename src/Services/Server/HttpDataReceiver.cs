@@ -50,9 +50,9 @@ namespace Esigner.Services.Server
                             LogService.LogData("Client data content length {0}:" + incomingRequest.ContentLength64, "Server/HttpDataReceiver.cs");
                             Console.WriteLine("Start of data:");
                             LogService.LogData("Start of data:", "Server/HttpDataReceiver.cs");
-                            string s = reader.ReadToEnd();
-                            LogService.LogData("data:" + s, "Server/HttpDataReceiver.cs");
-                            (cryptoValue, requestType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(s);
+                            string receivedData = reader.ReadToEnd();
+                            LogService.LogData("data:" + receivedData, "Server/HttpDataReceiver.cs");
+                            (cryptoValue, requestType) = DataReceiverHelper.ExtractCryptoValueAndRequestType(receivedData);
 
                             await Dispatcher.UIThread.InvokeAsync(async () =>
                             {

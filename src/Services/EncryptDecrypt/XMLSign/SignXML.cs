@@ -250,8 +250,8 @@ namespace Esigner.Services.EncryptDecrypt.XMLSign
             nsMgr.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");  // Digital Signature Namespace
 
             // Check for the existence of the Signature element
-            var signatureNode = xmlDocument.SelectNodes("//ds:Signature", nsMgr);
-            return signatureNode != null && signatureNode.Count > 0;
+            var signatureNodes = xmlDocument.SelectNodes("//ds:Signature", nsMgr);
+            return signatureNodes != null && signatureNodes.Count > 0;
         }
 
     }

@@ -98,11 +98,11 @@ public class MainWindowViewModel : ReactiveObject
         {
             Certificates.Clear();
             
-            var Certfcates = CertificateHelper.GetCertificates(false);
+            var storeCertificates = CertificateHelper.GetCertificates(false);
             
             int slNo = 1; 
 
-            foreach (var cert in Certfcates)
+            foreach (var cert in storeCertificates)
             {
                 Certificates.Add(new CertificateDetailsModel
                 {
